@@ -82,6 +82,11 @@ namespace TradeCS
 
             // 循环输入命令
             var taskList = new System.Collections.Generic.List<Task>();
+            taskList.Add(Task.Run(CxZiJin));
+            taskList.Add(Task.Run(CxWeiTuo));
+            taskList.Add(Task.Run(CxChengJiao));
+            taskList.Add(Task.Run(CxChiCang));
+            taskList.Add(Task.Run(Buy));
 
             // An empty line, or end of input where ReadLine returns null, ends the loop the same
             // way "q" does.
