@@ -8,6 +8,18 @@ class Program
 {
 	public static int Channel, m_quit;
 	public static string? m_quanS;
+	static async Task Main(string[] args)
+	{
+		await Buy();
+		if (args.Length == 2)
+		{
+			Cancel(args[0], args[1]);
+		}
+		await CxZiJin();
+		await CxWeiTuo();
+		await CxChengJiao();
+		await CxChiCang();
+	}
 	/// <summary>
 	/// Sends one request over Channel and parses the reply. Returns true only when the reply has no
 	/// error and its root array is non-empty; on error the outs are default and nothing needs
@@ -89,9 +101,8 @@ class Program
 			return;
 		}
 
-		// The holder-code reply is indexed by property here after its array length was read, so
-		// the root must satisfy both.
-		root = root.GetProperty("股东代码");
+		// The holder codes stand in the first element of the reply array.
+		root = root[0].GetProperty("股东代码");
 		int count2 = 0;
 		foreach (var element in root.EnumerateArray())
 		{
@@ -104,7 +115,7 @@ class Program
 				continue;
 			}
 
-			root2 = root2.GetProperty("仓位");
+			root2 = root2[0].GetProperty("仓位");
 			// count is reused here to hold this holder's position count, which is summed into
 			// count2.
 			if ((count = root2.GetArrayLength()) <= 0)
@@ -154,8 +165,8 @@ class Program
 
 		JsonElement element;
 		int failCount = 0;
-		// Fails when the field is absent, not an Int32, or greater than zero.
-		if (!root.TryGetProperty("失败数量", out element) || !element.TryGetInt32(out failCount) || failCount > 0)
+		// Fails when the first element's field is absent, not an Int32, or greater than zero.
+		if (!root[0].TryGetProperty("失败数量", out element) || !element.TryGetInt32(out failCount) || failCount > 0)
 		{
 			// failCount is printed only when the field held a number.
 			if (element.ValueKind == JsonValueKind.Number)
