@@ -69,6 +69,8 @@ std::string now()
 
 std::string market(const std::string& label) { return label.compare(0, 2, "SH") ? "深圳Ａ股" : "上海Ａ股"; }
 
+std::string holder(const std::string& label) { return label.compare(0, 2, "SH") ? kHolderSZ : kHolderSH; }
+
 std::string quoted(const std::string& text)
 {
     std::string out = "\"";
@@ -215,7 +217,7 @@ std::string ask(const std::string& request)
         for (auto& o : orders)
             rows.push_back(row({o.time, o.label.substr(2), o.name, o.state, "买入", std::to_string(o.qty),
                 std::to_string(o.filled), money(o.filled ? quotes[o.label].price : 0), money(o.price),
-                money(o.price * o.qty), o.label[1] == 'H' ? kHolderSH : kHolderSZ, std::to_string(o.id),
+                money(o.price * o.qty), holder(o.label), std::to_string(o.id),
                 market(o.label)}));
         return list(rows);
     }
@@ -231,7 +233,7 @@ std::string ask(const std::string& request)
         for (auto& [label, p] : positions)
         {
             long long at = quotes[label].price;
-            rows.push_back(row({label[1] == 'H' ? kHolderSH : kHolderSZ, label.substr(2), p.name, money(p.cost),
+            rows.push_back(row({holder(label), label.substr(2), p.name, money(p.cost),
                 money(at), money(at * p.qty), money((at - p.cost) * p.qty), market(label), std::to_string(p.qty)}));
         }
         return list(rows);
@@ -296,15 +298,18 @@ std::string dllAsk(std::string request, std::string& err)
         return "[{\"股东代码\":[" + quoted(kHolderSH) + "," + quoted(kHolderSZ) + "]}]";
     if (action == "查询" && what == "仓位")
     {
-        std::string holder = field("股东代码"), prefix = holder == kHolderSH ? "SH" : holder == kHolderSZ ? "SZ" : "";
-        if (prefix.empty())
+        std::string code = field("股东代码");
+        if (code != kHolderSH && code != kHolderSZ)
+        {
             err = "股东代码无效";
+            return "";
+        }
         for (auto& [label, p] : positions)
-            if (!prefix.empty() && !label.compare(0, 2, prefix))
-                items.push_back(object({{"股东代码", quoted(holder)}, {"代码", quoted(label.substr(2))},
+            if (holder(label) == code)
+                items.push_back(object({{"股东代码", quoted(code)}, {"代码", quoted(label.substr(2))},
                     {"名称", quoted(p.name)}, {"数量", std::to_string(p.qty)}, {"成本价", money(p.cost)},
                     {"现价", money(quotes[label].price)}}));
-        return prefix.empty() ? "" : "[{\"仓位\":" + join(items, "[", "]") + "}]";
+        return "[{\"仓位\":" + join(items, "[", "]") + "}]";
     }
     if (action == "买入")
     {
