@@ -39,6 +39,18 @@ namespace TradeCS.Tests
         }
 
         [Fact]
+        public void KeepsPollingTradesAndPositionsWhileThereAreNone()
+        {
+            using var run = new Run("002_TradeCS", "SH600022 1.30 山东钢铁\nSH600157 1.30 永泰能源\nSH600000 9.80 浦发银行");
+            run.Expect("买入成功，合同号：2, 耗时: ");
+            run.Send("下单?请求=买入&代码=SH600000&数量=100&价格=9.80&通道=0");
+            run.Expect("查询成交：[600000, 浦发银行, 9.80], 耗时: ");
+            run.Expect("查询持仓：[600000, 浦发银行, 100], 耗时: ");
+            run.Send("q");
+            Assert.Equal(0, run.Finish());
+        }
+
+        [Fact]
         public void CancelsEveryOrderOnceFiftyAreOpen()
         {
             using var run = new Run("002_TradeCS");

@@ -181,11 +181,10 @@ bool cancel(const std::string& contract, const std::string& label)
 
 std::string error(const std::string& reason) { return "\"错误\":" + quoted(reason); }
 
-// A list reply: 数量, and 数据 only when there is a row.
+// A list reply: 数量, and 数据 with its rows, if any.
 std::string list(const std::vector<std::string>& rows)
 {
-    std::string out = "\"数量\":" + std::to_string(rows.size());
-    return rows.empty() ? out : out + ",\"数据\":" + join(rows, "[", "]");
+    return "\"数量\":" + std::to_string(rows.size()) + ",\"数据\":" + join(rows, "[", "]");
 }
 
 // The fields of Ask's reply to one request, without the braces.

@@ -356,9 +356,9 @@ namespace TradeCS
                     hdmc = $"{result}";
                 }
 
-                if (root.TryGetProperty("数据", out result))
+                if (root.TryGetProperty("数据", out result) && result.GetArrayLength() > 0)
                 {
-                    // Only the first trade row is shown, and an empty 数据 array makes this throw.
+                    // Only the first trade row is shown; with no trades nothing is.
                     var item = result[0];
                     item = item[1];
                     string code = $"{item}";// 代码
@@ -407,10 +407,10 @@ namespace TradeCS
                     hdmc = $"{result}";
                 }
 
-                if (root.TryGetProperty("数据", out result))
+                if (root.TryGetProperty("数据", out result) && result.GetArrayLength() > 0)
                 {
                     // Reads columns 1, 2 and 8 of the first row, so each row needs at least 9
-                    // columns.
+                    // columns; with no positions nothing is shown.
                     var item = result[0];
                     item = item[1];
                     string code = $"{item}";// 代码
