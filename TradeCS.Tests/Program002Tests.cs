@@ -51,11 +51,11 @@ namespace TradeCS.Tests
         }
 
         [Fact]
-        public void CancelsEveryOrderOnceFiftyAreOpen()
+        public void CancelsEveryOrderOnceAHundredAreOpen()
         {
             using var run = new Run("002_TradeCS");
-            run.Send(Enumerable.Repeat("下单?请求=买入&代码=SH600000&数量=100&价格=1&通道=0", 50).ToArray());
-            for (int i = 0; i < 50; ++i)
+            run.Send(Enumerable.Repeat("下单?请求=买入&代码=SH600000&数量=100&价格=1&通道=0", 100).ToArray());
+            for (int i = 0; i < 100; ++i)
                 run.Expect("撤单成功");
             run.Expect(line => line.StartsWith("查询委托：") && !line.Contains("600000"), "the typed orders gone");
             run.Expect(line => line.StartsWith("查询资金：") && decimal.Parse(line.Split(", ")[1]) < 1000, "their money freed");

@@ -317,7 +317,7 @@ namespace TradeCS
                 }
 
                 // 委托超过100条, 循环取消
-                if (lstHeTong.Count >= 100)
+                if (lstHeTong.Count / 2 >= 100)
                 {
                     // The step of 2 reads each label and contract number pair. The even length
                     // keeps j + 1 in range.
