@@ -50,6 +50,7 @@ class Program
 		if (count <= 0)
 		{
 			WriteLine(err);
+			document?.Dispose();
 			return;
 		}
 
@@ -66,6 +67,7 @@ class Program
 		if (count <= 0)
 		{
 			WriteLine(err);
+			document?.Dispose();
 			return;
 		}
 
@@ -82,6 +84,7 @@ class Program
 		if (count <= 0)
 		{
 			WriteLine(err);
+			document?.Dispose();
 			return;
 		}
 
@@ -98,6 +101,7 @@ class Program
 		if (count <= 0)
 		{
 			WriteLine(err);
+			document?.Dispose();
 			return;
 		}
 
@@ -112,6 +116,7 @@ class Program
 			if (count3 <= 0)
 			{
 				WriteLine(err);
+				document2?.Dispose();
 				continue;
 			}
 
@@ -120,6 +125,7 @@ class Program
 			// count2.
 			if ((count = root2.GetArrayLength()) <= 0)
 			{
+				document2.Dispose();
 				continue;
 			}
 			count2 += count;
