@@ -26,7 +26,7 @@ namespace TradeCS
             string gdh = "";
             string err = "";
             string json = "";
-            string hdmc = "";
+            string haoShi = "";
 
             JsonElement result;
             JsonDocument document;
@@ -51,7 +51,7 @@ namespace TradeCS
             // The 耗时 field is read only when the login request succeeded.
             if (o_dat && root.TryGetProperty("耗时", out result))
             {
-                hdmc = $"{result}";
+                haoShi = $"{result}";
             }
             // 查询股东信息
             if (o_dat && root.TryGetProperty("数据", out result))
@@ -77,7 +77,7 @@ namespace TradeCS
                         gdh = $"{item}";
                     }
                 }
-                Console.WriteLine($"股东信息：[{sh}, {sz}, {gd}], 耗时: {hdmc}");
+                Console.WriteLine($"股东信息：[{sh}, {sz}, {gd}], 耗时: {haoShi}");
             }
 
             // 循环输入命令
@@ -211,10 +211,10 @@ namespace TradeCS
                 bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
                 if (!o_dat) { Console.WriteLine(err); break; }
 
-                string hdmc = "";
+                string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
                 {
-                    hdmc = $"{result}";
+                    haoShi = $"{result}";
                 }
 
                 if (root.TryGetProperty("数据", out result))
@@ -237,7 +237,7 @@ namespace TradeCS
                             str = $"{item}";
                         }
                     }
-                    Console.WriteLine($"查询资金：[{kyye}, {zdje}, {kqje}], 耗时: {hdmc}");
+                    Console.WriteLine($"查询资金：[{kyye}, {zdje}, {kqje}], 耗时: {haoShi}");
                 }
                 // Thread.Sleep blocks the calling thread. The only await is on a completed task,
                 // so this method runs synchronously until it exits.
@@ -265,10 +265,10 @@ namespace TradeCS
                 // Failure ends this routine without printing the error.
                 if (!o_dat) { break; }
 
-                string hdmc = "";
+                string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
                 {
-                    hdmc = $"{result}";
+                    haoShi = $"{result}";
                 }
 
                 var lstHeTong = new System.Collections.Generic.List<string>();
@@ -309,7 +309,7 @@ namespace TradeCS
 
                             // Only the first open order in each pass is printed.
                             if (shows++ == 0)
-                                Console.WriteLine($"查询委托：[{code}, {name}, {price}], 耗时: {hdmc}");
+                                Console.WriteLine($"查询委托：[{code}, {name}, {price}], 耗时: {haoShi}");
                         }
 
                         ++idx;
@@ -350,10 +350,10 @@ namespace TradeCS
                 bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
                 if (!o_dat) { break; }
 
-                string hdmc = "";
+                string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
                 {
-                    hdmc = $"{result}";
+                    haoShi = $"{result}";
                 }
 
                 if (root.TryGetProperty("数据", out result) && result.GetArrayLength() > 0)
@@ -368,7 +368,7 @@ namespace TradeCS
                     item = result[0];// 成交价
                     item = item[3];
                     string price = $"{item}";
-                    Console.WriteLine($"查询成交：[{code}, {name}, {price}], 耗时: {hdmc}");
+                    Console.WriteLine($"查询成交：[{code}, {name}, {price}], 耗时: {haoShi}");
                 }
 
                 Thread.Sleep(500);
@@ -401,10 +401,10 @@ namespace TradeCS
                     continue;
                 }
 
-                string hdmc = "";
+                string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
                 {
-                    hdmc = $"{result}";
+                    haoShi = $"{result}";
                 }
 
                 if (root.TryGetProperty("数据", out result) && result.GetArrayLength() > 0)
@@ -420,7 +420,7 @@ namespace TradeCS
                     item = result[0];
                     item = item[8];
                     string count1 = $"{item}";// 数量
-                    Console.WriteLine($"查询持仓：[{code}, {name}, {count1}], 耗时: {hdmc}");
+                    Console.WriteLine($"查询持仓：[{code}, {name}, {count1}], 耗时: {haoShi}");
                 }
                 Thread.Sleep(500);
             }
@@ -452,17 +452,17 @@ namespace TradeCS
                 bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
                 if (!o_dat) { break; }
 
-                string hdmc = "";
+                string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
                 {
-                    hdmc = $"{result}";
+                    haoShi = $"{result}";
                 }
 
                 // A success message is printed only when the reply carries 合同号.
                 if (root.TryGetProperty("合同号", out result))
                 {
                     string heTong = $"{result}";
-                    Console.WriteLine("买入成功，合同号：" + heTong + ", 耗时: " + hdmc);
+                    Console.WriteLine("买入成功，合同号：" + heTong + ", 耗时: " + haoShi);
                 }
 
                 // At most one buy order is sent per second.
@@ -490,16 +490,16 @@ namespace TradeCS
             bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
             if (!o_dat) { Console.WriteLine(err); return false; }
 
-            string hdmc = "";
+            string haoShi = "";
             if (root.TryGetProperty("耗时", out result))
             {
-                hdmc = $"{result}";
+                haoShi = $"{result}";
             }
 
             if (root.TryGetProperty("提示信息", out result))
             {
                 string msg = $"{result}";
-                Console.WriteLine(msg + ", 耗时: " + hdmc);
+                Console.WriteLine(msg + ", 耗时: " + haoShi);
             }
             return true;
         }
