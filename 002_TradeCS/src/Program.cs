@@ -38,23 +38,23 @@ namespace TradeCS
             // 登录
             string ask = "认证?请求=登录&模块=下单&账号=YOUR_ACCOUNT&密码=YOUR_PASSWORD&自动升级=稳定版&通道=" + Channel;
             // Service login must come before the brokerage login below.
-            bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-            if (!o_dat) { Console.WriteLine(err); }
+            bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+            if (!ok) { Console.WriteLine(err); }
             else Console.WriteLine(json);
 
             // 模拟股票登录
             m_quanS = "模拟炒股";
             ask = "下单?请求=登录&模块=小花&信用=0&券商=模拟炒股&账号=demo_user&密码=YOUR_PASSWORD&通道=" + Channel;
-            o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-            if (!o_dat) { Console.WriteLine(err); }
+            ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+            if (!ok) { Console.WriteLine(err); }
             else Console.WriteLine(json);
             // The 耗时 field is read only when the login request succeeded.
-            if (o_dat && root.TryGetProperty("耗时", out result))
+            if (ok && root.TryGetProperty("耗时", out result))
             {
                 haoShi = $"{result}";
             }
             // 查询股东信息
-            if (o_dat && root.TryGetProperty("数据", out result))
+            if (ok && root.TryGetProperty("数据", out result))
             {
                 // Assumes 数据 is an array of rows whose first row has at least 8 columns; a shorter
                 // or empty array makes the indexer throw.
@@ -104,8 +104,8 @@ namespace TradeCS
                 else
                 {
                     // Any other line is passed to the library unchanged as a raw request.
-                    o_dat = DoAsk(in cmd, out err, out json, out document, out root, out count);
-                    if (!o_dat) { Console.WriteLine(err); continue; }
+                    ok = DoAsk(in cmd, out err, out json, out document, out root, out count);
+                    if (!ok) { Console.WriteLine(err); continue; }
                     Console.WriteLine(json);
                 }
             }
@@ -114,8 +114,8 @@ namespace TradeCS
             // requests after the session closes.
             m_quit = 1;
             ask = "下单?请求=退出接口";
-            o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-            if (!o_dat) { Console.WriteLine(err); }
+            ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+            if (!ok) { Console.WriteLine(err); }
             else Console.WriteLine(json);
 
 
@@ -208,8 +208,8 @@ namespace TradeCS
                 // 等待=3000 is passed to the library with each query.
                 string ask = "下单?请求=查询资金&等待=3000&通道=" + Channel;
 
-                bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-                if (!o_dat) { Console.WriteLine(err); break; }
+                bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+                if (!ok) { Console.WriteLine(err); break; }
 
                 string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
@@ -261,9 +261,9 @@ namespace TradeCS
                 document = JsonDocument.Parse("{}");
                 root = document.RootElement;
                 string ask = "下单?请求=查询委托&等待=3000&通道=" + Channel;
-                bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
+                bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
                 // Failure ends this routine without printing the error.
-                if (!o_dat) { break; }
+                if (!ok) { break; }
 
                 string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
@@ -347,8 +347,8 @@ namespace TradeCS
                 document = JsonDocument.Parse("{}");
                 root = document.RootElement;
                 string ask = "下单?请求=查询成交&等待=3000&通道=" + Channel;
-                bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-                if (!o_dat) { break; }
+                bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+                if (!ok) { break; }
 
                 string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
@@ -391,10 +391,10 @@ namespace TradeCS
                 document = JsonDocument.Parse("{}");
                 root = document.RootElement;
                 string ask = "下单?请求=查询持仓&等待=3000&通道=" + Channel;
-                bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
+                bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
                 // Unlike the other polls, a failed position query is retried after 500 ms instead
                 // of ending the routine.
-                if (!o_dat)
+                if (!ok)
                 {
                     Console.WriteLine(err);
                     Thread.Sleep(500);
@@ -449,8 +449,8 @@ namespace TradeCS
                 string price = ((x % 2) == 1) ? "1.24" : "1.24";
                 // Each order is fixed at 100 shares.
                 string ask = "下单?请求=买入&代码=" + code + "&数量=100&价格=" + price + "&通道=" + Channel;
-                bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-                if (!o_dat) { break; }
+                bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+                if (!ok) { break; }
 
                 string haoShi = "";
                 if (root.TryGetProperty("耗时", out result))
@@ -487,8 +487,8 @@ namespace TradeCS
             document = JsonDocument.Parse("{}");
             root = document.RootElement;
             string ask = "下单?请求=撤单&合同号=" + heTong + "&代码=" + label + "&通道=" + Channel;
-            bool o_dat = DoAsk(in ask, out err, out json, out document, out root, out count);
-            if (!o_dat) { Console.WriteLine(err); return false; }
+            bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
+            if (!ok) { Console.WriteLine(err); return false; }
 
             string haoShi = "";
             if (root.TryGetProperty("耗时", out result))
