@@ -173,10 +173,7 @@ namespace TradeCS
             if (root.TryGetProperty("错误", out result))
             {
                 err = $"{result}";
-                if (result.ToString() == "系统错误")
-                    Console.WriteLine(err);
-                else
-                    Console.WriteLine(err);
+                Console.WriteLine(err);
                 return false;
             }
 
@@ -444,9 +441,9 @@ namespace TradeCS
                 document = JsonDocument.Parse("{}");
                 root = document.RootElement;
                 // Alternates codes by parity. For example, x = 1 gives SH600022 and x = 2 gives
-                // SH600157. Both branches give the same price.
+                // SH600157. The price is the same for both.
                 string code = (x % 2 == 1) ? "SH600022" : "SH600157";
-                string price = ((x % 2) == 1) ? "1.24" : "1.24";
+                string price = "1.24";
                 // Each order is fixed at 100 shares.
                 string ask = "下单?请求=买入&代码=" + code + "&数量=100&价格=" + price + "&通道=" + Channel;
                 bool ok = DoAsk(in ask, out err, out json, out document, out root, out count);
